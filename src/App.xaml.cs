@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SwyftBrowser
+{
+    public partial class App : Application
+    {
+    }
+}

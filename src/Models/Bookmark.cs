@@ -1,0 +1,8 @@
+namespace SwyftBrowser.Models
+{
+    public sealed class Bookmark
+    {
+        public string Title { get; set; } = "";
+        public string Url { get; set; } = "";
+    }
+}
