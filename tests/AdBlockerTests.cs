@@ -52,6 +52,10 @@ namespace SwyftBrowser.Tests
             await BlocklistUpdater.MaybeUpdateAsync();
             Assert.True(AdBlocker.ShouldBlock("cdn.only-served.test"));
 
+            // Less than a week old: nothing is downloaded.
+            await BlocklistUpdater.MaybeUpdateAsync();
+            Assert.Single(server.Requests);
+
             // A week later: a 404, then a list with no hosts, leave the served list in force.
             foreach (var next in new[] { "missing.txt", "empty.txt" })
             {
