@@ -23,7 +23,8 @@ namespace SwyftBrowser.Tests
                 + "#EXT-X-STREAM-INF:BANDWIDTH=800000,RESOLUTION=1280x720\nhi/index.m3u8\n"
                 + "#EXT-X-STREAM-INF:BANDWIDTH=400000\nmid/index.m3u8\n");
             _server.Add("v/hi/index.m3u8",
-                "#EXTM3U\n#EXT-X-MAP:URI=\"init.mp4\"\n#EXTINF:4,\nseg0.m4s\n#EXTINF:4,\n" + _server.Root + "cdn/seg1.m4s\n#EXT-X-ENDLIST\n");
+                "#EXTM3U\n#EXT-X-MAP:URI=\"init.mp4\"\n#EXTINF:4,\nseg0.m4s\n#EXTINF:4,\n"
+                + _server.Root.Replace("127.0.0.1", "localhost") + "cdn/seg1.m4s\n#EXT-X-ENDLIST\n");
             _server.Add("v/hi/init.mp4", "INIT|");
             _server.Add("v/hi/seg0.m4s", "SEG0|");
             _server.Add("cdn/seg1.m4s", "SEG1");
@@ -36,7 +37,8 @@ namespace SwyftBrowser.Tests
             Assert.Equal(5, _server.Requests.Count);
             Assert.All(_server.Requests, h =>
             {
-                Assert.Equal("sid=42", h["Cookie"]);
+                // The cookies are the playlist host's: the segment on another host gets none.
+                Assert.Equal(h["Host"]!.StartsWith("localhost") ? null : "sid=42", h["Cookie"]);
                 Assert.Equal("https://page.test/watch", h["Referer"]);
                 Assert.Equal("SwyftTest/1.0", h["User-Agent"]);
             });

@@ -24,7 +24,8 @@ namespace SwyftBrowser.Tests
         public void Dispose() => Directory.Delete(Temp, recursive: true);
     }
 
-    // Serves fixed bodies by path on 127.0.0.1 (404 for the rest) and keeps each request's headers.
+    // Serves fixed bodies by path on 127.0.0.1, also named localhost to stand for a second host
+    // (404 for the rest), and keeps each request's headers.
     public sealed class LocalServer : IDisposable
     {
         private readonly HttpListener _listener = new();
@@ -40,6 +41,7 @@ namespace SwyftBrowser.Tests
             Root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
             probe.Stop();
             _listener.Prefixes.Add(Root);
+            _listener.Prefixes.Add(Root.Replace("127.0.0.1", "localhost"));
             _listener.Start();
             _ = ServeAsync();
         }

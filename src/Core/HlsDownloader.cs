@@ -22,13 +22,13 @@ namespace SwyftBrowser.Core
             string folder, IProgress<(long received, long total, string status)>? progress)
         {
             using var http = new HttpClient(new HttpClientHandler { UseCookies = false });
-            if (cookieHeader.Length > 0) http.DefaultRequestHeaders.Add("Cookie", cookieHeader);
+            var cookieHost = new Uri(url).Host;   // the cookies were read for the playlist's own address
             if (userAgent.Length > 0) http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);
             if (Uri.TryCreate(referer, UriKind.Absolute, out var page)) http.DefaultRequestHeaders.Referrer = page;
 
             progress?.Report((0, 0, "Reading stream…"));
             var playlistUri = new Uri(url);
-            var lines = await ReadPlaylistAsync(http, playlistUri);
+            var lines = await ReadPlaylistAsync(http, playlistUri, cookieHeader, cookieHost);
 
             // Master playlist: follow the variant with the highest BANDWIDTH.
             string? best = null;
@@ -43,7 +43,7 @@ namespace SwyftBrowser.Core
             if (best != null)
             {
                 playlistUri = new Uri(playlistUri, best);
-                lines = await ReadPlaylistAsync(http, playlistUri);
+                lines = await ReadPlaylistAsync(http, playlistUri, cookieHeader, cookieHost);
             }
 
             if (lines.Any(l => l.StartsWith("#EXT-X-KEY") && Attribute(l, "METHOD") != "NONE"))
@@ -69,7 +69,7 @@ namespace SwyftBrowser.Core
                 {
                     for (int i = 0; i < parts.Count; i++)
                     {
-                        using var resp = await GetAsync(http, parts[i]);
+                        using var resp = await GetAsync(http, parts[i], cookieHeader, cookieHost);
                         await resp.Content.CopyToAsync(file);
                         progress?.Report((i + 1, parts.Count, $"Downloading stream… {i + 1}/{parts.Count}"));
                     }
@@ -92,16 +92,19 @@ namespace SwyftBrowser.Core
             return m.Success ? m.Groups[1].Value.Trim('"') : "";
         }
 
-        private static async Task<List<string>> ReadPlaylistAsync(HttpClient http, Uri uri)
+        private static async Task<List<string>> ReadPlaylistAsync(HttpClient http, Uri uri, string cookieHeader, string cookieHost)
         {
-            using var resp = await GetAsync(http, uri);
+            using var resp = await GetAsync(http, uri, cookieHeader, cookieHost);
             var text = await resp.Content.ReadAsStringAsync();
             return text.Split('\n').Select(l => l.Trim()).ToList();
         }
 
-        private static async Task<HttpResponseMessage> GetAsync(HttpClient http, Uri uri)
+        // The page's cookies go only to the host they were read for, not to the other hosts a playlist names.
+        private static async Task<HttpResponseMessage> GetAsync(HttpClient http, Uri uri, string cookieHeader, string cookieHost)
         {
-            var resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
+            using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            if (cookieHeader.Length > 0 && uri.Host == cookieHost) request.Headers.Add("Cookie", cookieHeader);
+            var resp = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             if (resp.IsSuccessStatusCode) return resp;
             resp.Dispose();
             throw new HttpRequestException($"HTTP {(int)resp.StatusCode} for {Path.GetFileName(uri.AbsolutePath)}");
