@@ -44,6 +44,7 @@ namespace SwyftBrowser.Tests
             using var server = new LocalServer();
             server.Add("hosts.txt", "# served list\n0.0.0.0 only-served.test\r\n");
             server.Add("empty.txt", "# nothing here\n");
+            server.Add("portal.html", "<html>\n<body>\n<p>Sign in to use this network</p>\n</body>\n</html>\n");
             AdBlocker.Enabled = true;
             AdBlocker.Load();
             Assert.False(AdBlocker.ShouldBlock("only-served.test"));
@@ -56,8 +57,8 @@ namespace SwyftBrowser.Tests
             await BlocklistUpdater.MaybeUpdateAsync();
             Assert.Single(server.Requests);
 
-            // A week later: a 404, then a list with no hosts, leave the served list in force.
-            foreach (var next in new[] { "missing.txt", "empty.txt" })
+            // A week later: a 404, a list with no hosts, then a web page, leave the served list in force.
+            foreach (var next in new[] { "missing.txt", "empty.txt", "portal.html" })
             {
                 File.SetLastWriteTimeUtc(AdBlocker.SavedListPath, DateTime.UtcNow.AddDays(-8));
                 BlocklistUpdater.ListUrl = server.Root + next;
@@ -65,7 +66,7 @@ namespace SwyftBrowser.Tests
                 AdBlocker.Load();
                 Assert.True(AdBlocker.ShouldBlock("only-served.test"));
             }
-            Assert.Equal(3, server.Requests.Count);
+            Assert.Equal(4, server.Requests.Count);
         }
     }
 }

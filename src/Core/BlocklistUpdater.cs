@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -24,7 +25,9 @@ namespace SwyftBrowser.Core
 
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
                 var text = await http.GetStringAsync(ListUrl);
-                if (AdBlocker.Parse(text.Split('\n')).Count == 0) return;   // not a list: keep the old one
+                // Not a list (no hosts, or a web page such as a sign-in portal's): keep the old one.
+                var hosts = AdBlocker.Parse(text.Split('\n'));
+                if (hosts.Count == 0 || hosts.Any(h => Uri.CheckHostName(h) == UriHostNameType.Unknown)) return;
 
                 await File.WriteAllTextAsync(path, text);
                 AdBlocker.Load();
