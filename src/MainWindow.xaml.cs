@@ -559,7 +559,7 @@ namespace SwyftBrowser
             HideAutofill();
 
             string host;
-            try { host = new Uri(url).Host.Replace("www.", ""); } catch { return; }
+            try { host = WithoutWww(new Uri(url).Host); } catch { return; }
 
             if (VaultSession.IsUnlocked)
             {
@@ -592,7 +592,7 @@ namespace SwyftBrowser
             }
 
             string host;
-            try { host = new Uri(core.Source).Host.Replace("www.", ""); } catch { HideAutofill(); return; }
+            try { host = WithoutWww(new Uri(core.Source).Host); } catch { HideAutofill(); return; }
 
             var entry = VaultSession.Entries.FirstOrDefault(en => SameHost(en.Url, host));
             if (entry == null) { HideAutofill(); return; }
@@ -637,7 +637,7 @@ namespace SwyftBrowser
         private void OnCredentialCaptured(CredMsg cred)
         {
             string host;
-            try { host = new Uri(cred.Url).Host.Replace("www.", ""); } catch { return; }
+            try { host = WithoutWww(new Uri(cred.Url).Host); } catch { return; }
 
             // Don't nag about a login we've already offered this session.
             var key = host + "|" + cred.Username + "|" + cred.Password;
@@ -683,7 +683,7 @@ namespace SwyftBrowser
             }
 
             string host;
-            try { host = new Uri(cred.Url).Host.Replace("www.", ""); } catch { host = cred.Url; }
+            try { host = WithoutWww(new Uri(cred.Url).Host); } catch { host = cred.Url; }
 
             var existing = VaultSession.Entries.FirstOrDefault(en => SameHost(en.Url, host) && en.Username == cred.Username);
             if (existing != null)
@@ -712,18 +712,20 @@ namespace SwyftBrowser
 
         private void HideSaveCred() => SaveCredBanner.Visibility = Visibility.Collapsed;
 
-        // Match a vault entry's URL/site to a page host (ignoring www.).
+        // Match a vault entry's URL/site to a page host (ignoring a leading www.).
         private static bool SameHost(string entryUrl, string host)
         {
             if (string.IsNullOrWhiteSpace(entryUrl)) return false;
             try
             {
-                return new Uri(entryUrl.StartsWith("http") ? entryUrl : "https://" + entryUrl)
-                    .Host.Replace("www.", "")
+                return WithoutWww(new Uri(entryUrl.StartsWith("http") ? entryUrl : "https://" + entryUrl).Host)
                     .Equals(host, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }
+
+        // Only a leading "www." goes: one inside a name is part of it (bawww.nk.com is not bank.com).
+        private static string WithoutWww(string host) => host.StartsWith("www.") ? host[4..] : host;
 
         private void Screenshot_Click(object sender, RoutedEventArgs e)
         {
@@ -750,7 +752,7 @@ namespace SwyftBrowser
             Directory.CreateDirectory(dir);
 
             string host;
-            try { host = new Uri(core.Source).Host.Replace("www.", ""); }
+            try { host = WithoutWww(new Uri(core.Source).Host); }
             catch { host = "page"; }
             foreach (var c in Path.GetInvalidFileNameChars()) host = host.Replace(c, '_');
 

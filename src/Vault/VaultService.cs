@@ -60,10 +60,14 @@ namespace SwyftBrowser.Vault
             File.WriteAllLines(IndexPath, entries.Select(en => HostOf(en.Url)).OfType<string>().Select(HashHost).Distinct());
         }
 
-        // The host the way MainWindow reduces a page before HashHost (no scheme means https, www. dropped).
+        // The host the way MainWindow reduces a page before HashHost (no scheme means https, a leading www. dropped).
         private static string? HostOf(string url)
         {
-            try { return new Uri(url.StartsWith("http") ? url : "https://" + url).Host.Replace("www.", ""); }
+            try
+            {
+                var host = new Uri(url.StartsWith("http") ? url : "https://" + url).Host;
+                return host.StartsWith("www.") ? host[4..] : host;
+            }
             catch { return null; }
         }
     }

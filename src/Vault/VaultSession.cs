@@ -60,7 +60,7 @@ namespace SwyftBrowser.Vault
 
         public static void Persist()
         {
-            if (_key == null || _salt == null) throw new InvalidOperationException("The vault is locked.");
+            if (!IsUnlocked || _key == null || _salt == null) throw new InvalidOperationException("The vault is locked.");
             VaultService.Write(_key, _salt, Entries);
         }
     }

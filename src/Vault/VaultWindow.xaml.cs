@@ -107,9 +107,11 @@ namespace SwyftBrowser.Vault
             return true;
         }
 
+        // After 15 idle minutes the vault has locked itself: the change is dropped and it asks for the master password.
         private void Persist()
         {
-            VaultSession.Persist();
+            try { VaultSession.Persist(); }
+            catch (InvalidOperationException) { ShowState(); Status.Text = "The vault locked itself. Unlock it to make changes."; return; }
             VaultSession.Touch();
             ShowState();
         }
