@@ -377,6 +377,7 @@ namespace SwyftBrowser
         // Bring a sleeping tab back to life: rebuild its WebView2 at its last URL.
         private async Task WakeTab(BrowserTab tab)
         {
+            tab.IsSleeping = false;   // its view is on the way: another click while it loads must not build a second one
             await CreateWebViewAsync(tab, string.IsNullOrEmpty(tab.Url) ? StartPageUri : tab.Url);
             // Hide all others, then show this one.
             foreach (var t in _tabs) if (t.View != null) t.View.Visibility = Visibility.Collapsed;
