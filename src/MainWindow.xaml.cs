@@ -560,7 +560,7 @@ namespace SwyftBrowser
             HideAutofill();
 
             string host;
-            try { host = WithoutWww(new Uri(url).Host); } catch { return; }
+            try { host = VaultService.WithoutWww(new Uri(url).Host); } catch { return; }
 
             if (VaultSession.IsUnlocked)
             {
@@ -593,7 +593,7 @@ namespace SwyftBrowser
             }
 
             string host;
-            try { host = WithoutWww(new Uri(core.Source).Host); } catch { HideAutofill(); return; }
+            try { host = VaultService.WithoutWww(new Uri(core.Source).Host); } catch { HideAutofill(); return; }
 
             var entry = VaultSession.Entries.FirstOrDefault(en => SameHost(en.Url, host));
             if (entry == null) { HideAutofill(); return; }
@@ -638,7 +638,7 @@ namespace SwyftBrowser
         private void OnCredentialCaptured(CredMsg cred)
         {
             string host;
-            try { host = WithoutWww(new Uri(cred.Url).Host); } catch { return; }
+            try { host = VaultService.WithoutWww(new Uri(cred.Url).Host); } catch { return; }
 
             // Don't nag about a login we've already offered this session.
             var key = host + "|" + cred.Username + "|" + cred.Password;
@@ -684,7 +684,7 @@ namespace SwyftBrowser
             }
 
             string host;
-            try { host = WithoutWww(new Uri(cred.Url).Host); } catch { host = cred.Url; }
+            try { host = VaultService.WithoutWww(new Uri(cred.Url).Host); } catch { host = cred.Url; }
 
             var existing = VaultSession.Entries.FirstOrDefault(en => SameHost(en.Url, host) && en.Username == cred.Username);
             if (existing != null)
@@ -719,14 +719,11 @@ namespace SwyftBrowser
             if (string.IsNullOrWhiteSpace(entryUrl)) return false;
             try
             {
-                return WithoutWww(new Uri(entryUrl.StartsWith("http") ? entryUrl : "https://" + entryUrl).Host)
+                return VaultService.WithoutWww(new Uri(entryUrl.StartsWith("http") ? entryUrl : "https://" + entryUrl).Host)
                     .Equals(host, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }
-
-        // Only a leading "www." goes: one inside a name is part of it (bawww.nk.com is not bank.com).
-        private static string WithoutWww(string host) => host.StartsWith("www.") ? host[4..] : host;
 
         private void Screenshot_Click(object sender, RoutedEventArgs e)
         {
@@ -753,7 +750,7 @@ namespace SwyftBrowser
             Directory.CreateDirectory(dir);
 
             string host;
-            try { host = WithoutWww(new Uri(core.Source).Host); }
+            try { host = VaultService.WithoutWww(new Uri(core.Source).Host); }
             catch { host = "page"; }
             foreach (var c in Path.GetInvalidFileNameChars()) host = host.Replace(c, '_');
 

@@ -63,12 +63,11 @@ namespace SwyftBrowser.Vault
         // The host the way MainWindow reduces a page before HashHost (no scheme means https, a leading www. dropped).
         private static string? HostOf(string url)
         {
-            try
-            {
-                var host = new Uri(url.StartsWith("http") ? url : "https://" + url).Host;
-                return host.StartsWith("www.") ? host[4..] : host;
-            }
+            try { return WithoutWww(new Uri(url.StartsWith("http") ? url : "https://" + url).Host); }
             catch { return null; }
         }
+
+        // Only a leading "www." goes: one inside a name is part of it (bawww.nk.com is not bank.com).
+        public static string WithoutWww(string host) => host.StartsWith("www.") ? host[4..] : host;
     }
 }
