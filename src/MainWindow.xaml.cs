@@ -952,14 +952,7 @@ namespace SwyftBrowser
         {
             var core = _active?.View?.CoreWebView2;
             if (core == null) return;
-            var pageUrl = core.Source;
-            if (string.IsNullOrEmpty(pageUrl) || pageUrl.StartsWith("file:"))
-            {
-                MessageBox.Show("Open the video's page first, then download.", "Swyft");
-                return;
-            }
-            ShowDownloads(true);
-            await StartYtDlpAsync(pageUrl, core);
+            await StartYtDlpAsync(core.Source, core);
         }
 
         private async Task StartYtDlpAsync(string pageUrl, CoreWebView2 core)
