@@ -22,12 +22,12 @@ namespace SwyftBrowser.Core
             string folder, IProgress<(long received, long total, string status)>? progress)
         {
             using var http = new HttpClient(new HttpClientHandler { UseCookies = false });
-            var cookieHost = new Uri(url).Host;   // the cookies were read for the playlist's own address
+            var playlistUri = new Uri(url);
+            var cookieHost = playlistUri.Host;   // the cookies were read for the playlist's own address
             if (userAgent.Length > 0) http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);
             if (Uri.TryCreate(referer, UriKind.Absolute, out var page)) http.DefaultRequestHeaders.Referrer = page;
 
             progress?.Report((0, 0, "Reading stream…"));
-            var playlistUri = new Uri(url);
             var lines = await ReadPlaylistAsync(http, playlistUri, cookieHeader, cookieHost);
 
             // Master playlist: follow the variant with the highest BANDWIDTH.
