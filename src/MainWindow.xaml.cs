@@ -717,12 +717,7 @@ namespace SwyftBrowser
         private static bool SameHost(string entryUrl, string host)
         {
             if (string.IsNullOrWhiteSpace(entryUrl)) return false;
-            try
-            {
-                return VaultService.WithoutWww(new Uri(entryUrl.StartsWith("http") ? entryUrl : "https://" + entryUrl).Host)
-                    .Equals(host, StringComparison.OrdinalIgnoreCase);
-            }
-            catch { return false; }
+            return VaultService.HostOf(entryUrl)?.Equals(host, StringComparison.OrdinalIgnoreCase) == true;
         }
 
         private void Screenshot_Click(object sender, RoutedEventArgs e)

@@ -60,8 +60,9 @@ namespace SwyftBrowser.Vault
             File.WriteAllLines(IndexPath, entries.Select(en => HostOf(en.Url)).OfType<string>().Select(HashHost).Distinct());
         }
 
-        // The host the way MainWindow reduces a page before HashHost (no scheme means https, a leading www. dropped).
-        private static string? HostOf(string url)
+        // The host of an entry's Url (no scheme means https, a leading www. dropped): what the index hashes
+        // and what autofill compares with a page's host. Null when it is not a URL.
+        public static string? HostOf(string url)
         {
             try { return WithoutWww(new Uri(url.StartsWith("http") ? url : "https://" + url).Host); }
             catch { return null; }
